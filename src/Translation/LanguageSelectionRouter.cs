@@ -13,6 +13,8 @@ public enum LanguageRouteKind
     Ambiguous
 }
 
+public sealed record LanguageRoute(LanguageRouteKind Kind, string SourceLanguage, int SpanishScore, int ForeignScore, string Reason);
+
 public enum SelectionIntent
 {
     SpanishOutgoing,

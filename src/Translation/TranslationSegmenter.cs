@@ -109,7 +109,7 @@ public static class TranslationSegmenter
                     output.Add(new TranslationSegment(TranslationSegmentKind.Text, segment.Value[offset..match.Index]));
 
                 var tokenKind = match.Value.StartsWith("/", StringComparison.Ordinal)
-                    ? TranslationSegmentKind.Command
+                    ? TranslationSegmentKind.SlashCommand
                     : match.Value.StartsWith("@", StringComparison.Ordinal)
                         ? TranslationSegmentKind.Username
                         : TranslationSegmentKind.Hashtag;
