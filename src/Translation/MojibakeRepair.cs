@@ -42,7 +42,11 @@ public static class MojibakeRepair
     public static string Fix(string input)
     {
         if (string.IsNullOrWhiteSpace(input)) return input;
-        var fixedText = NormalizeBasics(input);
+        var fixedText = input;
+        // Mapped once on the raw input as well, because NormalizeBasics drops the U+009D that some
+        // keys end in.
+        foreach (var pair in ExplicitMap) fixedText = fixedText.Replace(pair.Key, pair.Value, StringComparison.Ordinal);
+        fixedText = NormalizeBasics(fixedText);
 
         // Known sequences are mapped before and after the round trip, because decoding can expose
         // new ones.

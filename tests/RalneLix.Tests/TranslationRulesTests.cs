@@ -28,6 +28,7 @@ public class TranslationRulesTests
     [Theory]
     [InlineData("cÃ³mo estÃ¡s", "cómo estás")]
     [InlineData("Itâ€™s ok", "It’s ok")]
+    [InlineData("Dijo: â€œholaâ€\u009D y se fue", "Dijo: “hola” y se fue")]
     [InlineData("Hola 😀", "Hola 😀")]
     public void Mojibake_is_repaired_and_clean_text_kept(string input, string expected) =>
         Assert.Equal(expected, MojibakeRepair.Fix(input));
