@@ -85,8 +85,9 @@ public static class TranslationBestEffortFallback
 
         output = WebcamGlossary.Default.ApplyKnownEnglishPhrasesToSpanish(output);
         // The capturing group keeps the separators in the split result, so Concat restores the
-        // original spacing. Apostrophes count as separators here.
-        var parts = Regex.Split(output, @"(\s+|[.,!?;:()""“”'’]+)");
+        // original spacing. An apostrophe between letters stays in its word, so "don't" is looked
+        // up whole; any other apostrophe is a separator.
+        var parts = Regex.Split(output, @"(\s+|[.,!?;:()""“”]+|(?<!\p{L})['’]+|['’]+(?!\p{L}))");
         for (var i = 0; i < parts.Length; i++)
         {
             var token = parts[i];

@@ -27,7 +27,7 @@ public static class TranslationSegmenter
     /// Any line break inside the message stops this from matching, because "." excludes newline.
     /// </summary>
     private static readonly Regex LeadingUserRegex = new(
-        """^(?<user>[A-Za-z0-9_.-]{2,32})(?<space>\s+)(?<rest>.+)$""",
+        """^(?<user>[A-Za-z0-9_.-]{2,32})(?<space>\s+)(?<rest>.+)\z""",
         RegexOptions.Compiled);
 
     public static IReadOnlyList<TranslationSegment> Split(string? input)
@@ -73,9 +73,10 @@ public static class TranslationSegmenter
 
         for (var i = 0; i < input.Length;)
         {
-            var rune = Rune.GetRuneAt(input, i);
-            var value = rune.ToString();
-            if (IsProtectedRune(rune))
+            // A lone surrogate is no scalar value: it is kept as it is and protected like a symbol.
+            var isRune = Rune.TryGetRuneAt(input, i, out var rune);
+            var value = isRune ? rune.ToString() : input[i].ToString();
+            if (!isRune || IsProtectedRune(rune))
             {
                 FlushText();
                 raw.Add(new TranslationSegment(TranslationSegmentKind.ProtectedSymbol, value));
@@ -87,7 +88,7 @@ public static class TranslationSegmenter
 
             // Advancing by the sequence length keeps a surrogate pair such as U+1F600 in one
             // piece.
-            i += rune.Utf16SequenceLength;
+            i += isRune ? rune.Utf16SequenceLength : 1;
         }
 
         FlushText();

@@ -90,6 +90,9 @@ public class TranslationRulesTests
             new[] { TranslationSegmentKind.Username, TranslationSegmentKind.Text, TranslationSegmentKind.SlashCommand, TranslationSegmentKind.Text, TranslationSegmentKind.ProtectedSymbol },
             segments.Select(x => x.Kind));
         Assert.Equal("amy_2 hi /tip a/b 👨‍💻", string.Concat(segments.Select(x => x.Value)));
+
+        var lone = TranslationSegmenter.Split("hi \uD83D");
+        Assert.Equal((TranslationSegmentKind.ProtectedSymbol, "hi \uD83D"), (lone[^1].Kind, string.Concat(lone.Select(x => x.Value))));
     }
 
     [Fact]
