@@ -251,6 +251,8 @@ public partial class CameraCaptureWindow : Window
         }
         catch (Exception ex)
         {
+            // Closing the window during the countdown stops the camera; that is no failure to show.
+            if (_closing) return;
             CountdownOverlay.Visibility = Visibility.Collapsed;
             CaptureSavedOverlay.Visibility = Visibility.Collapsed;
             System.Windows.MessageBox.Show(ex.Message, "MC Translator - Captura", MessageBoxButton.OK, MessageBoxImage.Warning);

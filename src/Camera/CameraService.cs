@@ -108,6 +108,14 @@ public sealed class CameraService : IDisposable
             return vc;
         }, cancellationToken);
 
+        // An open that was superseded or whose window closed meanwhile releases its device instead
+        // of publishing it.
+        if (cancellationToken.IsCancellationRequested)
+        {
+            capture.Dispose();
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+
         // The capture is published under the lock because the loop and IsOpen read it from other
         // threads.
         lock (_sync) _capture = capture;
@@ -193,27 +201,24 @@ public sealed class CameraService : IDisposable
 
     /// <summary>
     /// Cancels and awaits the loop first, then releases the capture under the lock. It is
-    /// idempotent: a second call finds nothing to stop.
+    /// idempotent: a second call finds nothing to cancel or release.
     /// </summary>
     public async Task StopAsync()
     {
-        // The fields are cleared before the await, so a call that overlaps this one does not
-        // cancel or await the same loop twice.
+        // The token source is cleared before the await, so a call that overlaps this one does not
+        // cancel it twice; the loop task is kept, so that call too waits for the loop before it
+        // releases the capture the loop may still be reading.
         var cts = _previewCts;
         var task = _previewTask;
         _previewCts = null;
-        _previewTask = null;
 
-        if (cts is not null)
+        cts?.Cancel();
+        if (task is not null)
         {
-            cts.Cancel();
-            if (task is not null)
-            {
-                try { await task; }
-                catch (OperationCanceledException) { }
-            }
-            cts.Dispose();
+            try { await task; }
+            catch (OperationCanceledException) { }
         }
+        cts?.Dispose();
 
         lock (_sync)
         {
@@ -255,7 +260,8 @@ public sealed class CameraStorageService
         // millisecond would write to the same path.
         var fileName = $"MCTranslator_{DateTime.Now:yyyy-MM-dd_HH-mm-ss-fff}.jpg";
         var path = System.IO.Path.Combine(CaptureDirectory, fileName);
-        Cv2.ImWrite(path, frame, new[] { new ImageEncodingParam(ImwriteFlags.JpegQuality, 95) });
+        if (!Cv2.ImWrite(path, frame, new[] { new ImageEncodingParam(ImwriteFlags.JpegQuality, 95) }))
+            throw new InvalidOperationException($"No se pudo guardar la captura en \"{path}\".");
         return path;
     }
 
