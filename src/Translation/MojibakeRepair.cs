@@ -78,7 +78,9 @@ public static class MojibakeRepair
             else if (char.IsControl(ch) || ch is '\u200B' or '\u200C' or '\u200D' or '\uFEFF') continue;
             else builder.Append(ch == '\u00A0' ? ' ' : ch);
         }
-        return Regex.Replace(builder.ToString().Normalize(System.Text.NormalizationForm.FormC), @"[ \t]{2,}", " ");
+        // A lone surrogate is dropped too, because Normalize throws on it.
+        var text = Regex.Replace(builder.ToString(), @"[\uD800-\uDBFF](?![\uDC00-\uDFFF])|(?<![\uD800-\uDBFF])[\uDC00-\uDFFF]", string.Empty);
+        return Regex.Replace(text.Normalize(System.Text.NormalizationForm.FormC), @"[ \t]{2,}", " ");
     }
 
     private static string CollapseStrayLatin1Markers(string input)

@@ -36,5 +36,6 @@ public class SettingsAndCaptureTests
     {
         Assert.Equal("¿Qué tal, señor?", CaptureTextSanitizer.Clean("Â¿QuÃ© tal, seÃ±or?"));
         Assert.Equal(string.Empty, CaptureTextSanitizer.Clean(null));
+        Assert.Equal("hola 😀", CaptureTextSanitizer.Clean("hola \uD83D😀"));
     }
 }
