@@ -78,21 +78,21 @@ public static class SelectionIntentResolver
     private static double NormalizedEditDistance(string a, string b)
     {
         if (a == b) return 0;
-        var dp = new int[b.Length + 1];
-        var prev = new int[b.Length + 1];
-        for (var j = 0; j <= b.Length; j++) dp[j] = j;
+        var previousRow = new int[b.Length + 1];
+        var currentRow = new int[b.Length + 1];
+        for (var j = 0; j <= b.Length; j++) previousRow[j] = j;
 
         for (var i = 1; i <= a.Length; i++)
         {
-            prev[0] = i;
+            currentRow[0] = i;
             for (var j = 1; j <= b.Length; j++)
             {
                 var cost = a[i - 1] == b[j - 1] ? 0 : 1;
-                prev[j] = Math.Min(Math.Min(prev[j - 1] + 1, dp[j] + 1), dp[j - 1] + cost);
+                currentRow[j] = Math.Min(Math.Min(currentRow[j - 1] + 1, previousRow[j] + 1), previousRow[j - 1] + cost);
             }
-            var tmp = dp; dp = prev; prev = tmp;
+            var tmp = previousRow; previousRow = currentRow; currentRow = tmp;
         }
 
-        return dp[b.Length] / (double)Math.Max(a.Length, b.Length);
+        return previousRow[b.Length] / (double)Math.Max(a.Length, b.Length);
     }
 }
