@@ -65,18 +65,18 @@ public static class TranslationQualityGuard
 
         // This counts every non-whitespace character, punctuation and digits included, not only
         // letters.
-        char[] letters = trimmed.Where(ch => !char.IsWhiteSpace(ch)).ToArray();
-        if (letters.Length < 20)
+        char[] nonWhitespace = trimmed.Where(ch => !char.IsWhiteSpace(ch)).ToArray();
+        if (nonWhitespace.Length < 20)
             return false;
 
         // Counting ignores case. With 25 characters, a count of 18 or more (25 × 0.72) marks the
         // output pathological.
-        int maxFrequency = letters
+        int maxFrequency = nonWhitespace
             .GroupBy(char.ToLowerInvariant)
             .Max(group => group.Count());
 
         // A single character dominating a long caption is not dialogue.
-        return maxFrequency >= letters.Length * 0.72;
+        return maxFrequency >= nonWhitespace.Length * 0.72;
     }
 
     public static bool IsEffectivelyUntranslated(
